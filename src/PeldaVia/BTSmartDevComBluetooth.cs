@@ -223,6 +223,28 @@ namespace PeldaVia
         }
 
         /// <summary>
+        /// Detaches the notification handlers and drops the GATT services that setup() took.
+        /// </summary>
+        private void cleanup()
+        {
+            foreach (GattCharacteristic chara in new[] { gattCharaInput1, gattCharaInput2, gattCharaInput3, gattCharaInput4, gattCharaBattery })
+            {
+                if (chara != null)
+                {
+                    chara.ValueChanged -= InputValueChanged;
+                }
+            }
+            foreach (GattDeviceService service in new[] { gattServiceInputConfigs, gattServiceInputs, gattServiceOutputs, gattServiceBattery })
+            {
+                if (service != null)
+                {
+                    service.Dispose();
+                }
+            }
+            gattServiceInputConfigs = gattServiceInputs = gattServiceOutputs = gattServiceBattery = null;
+        }
+
+        /// <summary>
         /// Puts all four inputs into plain resistance mode and both outputs to 0. Any failure is
         /// treated as a lost connection.
         /// </summary>

@@ -2,6 +2,8 @@ namespace PeldaVia
 {
 	using System;
 
+	public enum DeviceType { USB, BLUEGIGA, BLUETOOTH }
+
 	/// <summary>
 	/// Only the field matching type is read: portName for USB, ble for Bluetooth LE; the dongle
 	/// uses neither.

@@ -42,6 +42,31 @@ namespace PeldaVia
 		}
 	}
 
+	/// <summary>
+	/// CFGI payload: the input index and the mode code 0..3 that FTWebSocketServerApi maps.
+	/// </summary>
+	public struct DTOConfigureInput
+	{
+		public int idx;
+		public int mode;
+	}
+
+	/// <summary>
+	/// SETO payload: the motor index, a speed and a direction (1 or -1).
+	/// </summary>
+	public struct DTOSetOutput
+	{
+		public int idx;
+		public int value;
+		public int dir;
+	}
+
+	public enum InputMode
+	{
+		NONE, UNDEF, FEAT, THRESHOLD, DIGITAL, ANALOG_DIODE, ANALOG_RESISTANCE, ANALOG_VOLTAGE,
+		ANALOG_RESISTANCE_SMALLER, ANALOG_RESISTANCE_GREATER, ANALOG_VOLTAGE_SMALLER, ANALOG_VOLTAGE_GREATER
+	}
+
 	public struct InputConfig
 	{
 		public InputMode mode;
