@@ -112,9 +112,10 @@ namespace PeldaVia
                 // earlier.
                 while (thread != null)
                 {
-                    queue.Take().Invoke();
                     try
                     {
+                        // An interrupted Take or action throws here and does not end the process.
+                        queue.Take().Invoke();
                         // Waits for BGLib's previous command to finish, so commands never overlap
                         // on the serial line.
                         while (bglib.IsBusy())
