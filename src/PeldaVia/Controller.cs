@@ -48,6 +48,22 @@ namespace PeldaVia
 						return;
 					dev = null;
 					dev = DeviceFactory.getDevice (this.gui, cfg);
+					if (dev == null)
+						continue;
+
+					// The first setDevice shows a null firmware; _onFirmwareRead repeats it once the
+					// firmware is read.
+					this.gui.setDevice (this.dev);
+
+					// subscribe for events from BTSmart (such as sensor updates)
+					this.dev.onConnectionLost += this._onConnectionLost;
+					this.dev.onFirmwareRead += this._onFirmwareRead;
+					this.dev.onOutputsChanged += this._onOutputsChanged;
+					this.dev.onInputsRead+= this._onInputsRead;
+					this.dev.onInputsChanged += this._onInputsChanged;
+					// Started only after every handler is attached, so no early event is missed; a
+					// failing start (a port that cannot be opened) asks again like a failing create.
+					this.dev.start ();
 				} catch (Exception ex) {
 					Console.WriteLine (ex);
 					dev = null;
@@ -55,19 +71,6 @@ namespace PeldaVia
 					this.gui.showMessage ("Error", ex.Message);
 				}
 			} while (dev == null);
-
-			// The first setDevice shows a null firmware; _onFirmwareRead repeats it once the
-			// firmware is read.
-			this.gui.setDevice (this.dev);
-
-			// subscribe for events from BTSmart (such as sensor updates)
-			this.dev.onConnectionLost += this._onConnectionLost;
-			this.dev.onFirmwareRead += this._onFirmwareRead;
-			this.dev.onOutputsChanged += this._onOutputsChanged;
-			this.dev.onInputsRead+= this._onInputsRead;
-			this.dev.onInputsChanged += this._onInputsChanged;
-			// Started only after every handler is attached, so no early event is missed.
-			this.dev.start ();
 		}
 
 		void _onConnectionLost(object sender)

@@ -100,7 +100,9 @@ namespace PeldaVia
 				}
 			case "RSET":
 				{
-					this.ctrl.getDevice().reset();
+					if (this.ctrl.getDevice () != null) {
+						this.ctrl.getDevice().reset();
+					}
 					return;
 				}
 			}
@@ -173,6 +175,10 @@ namespace PeldaVia
 
 		void sendCurrent()
 		{
+			// SENS waits for a device; the service runs before one is connected.
+			if (this.ctrl.getDevice () == null) {
+				return;
+			}
 			DTOCurrentValues cur = new DTOCurrentValues ();
 			cur.set (this.ctrl.getDevice ());
 			this.sendMe ("SENS", cur);
