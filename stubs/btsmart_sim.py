@@ -95,6 +95,12 @@ def write(key, data):
         log('%s: %s' % (key, data.hex()))
 
 
+def notifications(enabled, key, on):
+    if on != (key in enabled):
+        (enabled.add if on else enabled.discard)(key)
+        log('notify %s: %s' % (key, 'on' if on else 'off'))
+
+
 def link(path, fd):
     if os.path.lexists(path):
         os.remove(path)
@@ -262,7 +268,7 @@ class Dongle:
             self.send(False, 4, 5, p[:1] + u16(0))
             for h, uuid, key in self.table:
                 if h == handle and uuid == '2902':
-                    (self.enabled.add if data[0] & 1 else self.enabled.discard)(key)
+                    notifications(self.enabled, key, data[0] & 1)
                 elif h == handle and key:
                     write(key, data)
             self.later(self.completed(handle))
@@ -319,7 +325,7 @@ def ble_answer(client, words):
         write(key, bytes.fromhex(words[2]))
         return 'R'
     if words[0] == 'NOTIFY':
-        client['on'].add(key)
+        notifications(client['on'], key, True)
         return 'R'
     return 'E unknown request'
 

@@ -22,52 +22,34 @@ namespace PeldaVia.Tests
         [Fact]
         public void DongleFindsTheControllerReadsValuesAndDrivesAMotor()
         {
-            using (Simulator sim = new Simulator("--dongle " + Port + " " + Simulator.Values))
-            using (GUI gui = new GUI())
+            UI.WithDevice("--dongle " + Port + " " + Simulator.Values, (gui, sim) => Connect(gui), (sim, dev) =>
             {
-                BTSmartDev dev = Connect(gui);
-                try
-                {
-                    // Notified through the configuration handle found after the value handle.
-                    sim.Send("i 2 700");
-                    Assert.True(UI.Until(() => dev.getInputValues()[1] == 700));
-                    dev.setOutputValue(0, 100);
-                    sim.WaitFor("output 1: 100");
-                }
-                finally
-                {
-                    dev.stop();
-                }
-            }
+                // Notified through the configuration handle found after the value handle.
+                sim.Send("i 2 700");
+                Assert.True(UI.Until(() => dev.getInputValues()[1] == 700));
+                dev.setOutputValue(0, 100);
+                sim.WaitFor("output 1: 100");
+            });
         }
 
         [Fact]
         public void DongleThresholdModesGiveOneAboveOrBelowTheThreshold()
         {
-            using (Simulator sim = new Simulator("--dongle " + Port + " " + Simulator.Values))
-            using (GUI gui = new GUI())
+            UI.WithDevice("--dongle " + Port + " " + Simulator.Values, (gui, sim) => Connect(gui), (sim, dev) =>
             {
-                BTSmartDev dev = Connect(gui);
-                try
-                {
-                    dev.setInputConfig(0, new InputConfig(InputMode.ANALOG_VOLTAGE_GREATER, 1000));
-                    sim.WaitFor("input 1 mode: 0x0a (voltage)");
-                    sim.Send("i 1 1001");
-                    Assert.True(UI.Until(() => dev.getInputValues()[0] == 1));
-                    sim.Send("i 1 1000");
-                    Assert.True(UI.Until(() => dev.getInputValues()[0] == 0));
+                dev.setInputConfig(0, new InputConfig(InputMode.ANALOG_VOLTAGE_GREATER, 1000));
+                sim.WaitFor("input 1 mode: 0x0a (voltage)");
+                sim.Send("i 1 1001");
+                Assert.True(UI.Until(() => dev.getInputValues()[0] == 1));
+                sim.Send("i 1 1000");
+                Assert.True(UI.Until(() => dev.getInputValues()[0] == 0));
 
-                    dev.setInputConfig(1, new InputConfig(InputMode.ANALOG_RESISTANCE_SMALLER, 1000));
-                    sim.Send("i 2 999");
-                    Assert.True(UI.Until(() => dev.getInputValues()[1] == 1));
-                    sim.Send("i 2 1000");
-                    Assert.True(UI.Until(() => dev.getInputValues()[1] == 0));
-                }
-                finally
-                {
-                    dev.stop();
-                }
-            }
+                dev.setInputConfig(1, new InputConfig(InputMode.ANALOG_RESISTANCE_SMALLER, 1000));
+                sim.Send("i 2 999");
+                Assert.True(UI.Until(() => dev.getInputValues()[1] == 1));
+                sim.Send("i 2 1000");
+                Assert.True(UI.Until(() => dev.getInputValues()[1] == 0));
+            });
         }
 
         [Fact]

@@ -116,6 +116,27 @@ namespace PeldaVia.Tests
     static class UI
     {
         /// <summary>
+        /// Starts the simulator with options, lets connect make a device from it (with a main
+        /// window for DeviceFactory), runs test and stops the device.
+        /// </summary>
+        public static void WithDevice(string options, Func<GUI, Simulator, BTSmartDev> connect, Action<Simulator, BTSmartDev> test)
+        {
+            using (Simulator sim = new Simulator(options))
+            using (GUI gui = new GUI())
+            {
+                BTSmartDev dev = connect(gui, sim);
+                try
+                {
+                    test(sim, dev);
+                }
+                finally
+                {
+                    dev.stop();
+                }
+            }
+        }
+
+        /// <summary>
         /// Pumps this thread's messages until the condition holds or the time is up.
         /// </summary>
         public static bool Until(Func<bool> condition, int ms = 5000)
