@@ -60,15 +60,18 @@ namespace PeldaVia.Tests
             string message = null;
             try
             {
-                using (GUI gui = new GUI())
-                using (UI.Answer(dialog =>
+                UI.OwnThread(() =>
                 {
-                    message = dialog.Controls.OfType<Label>().Single().Text;
-                    dialog.Controls.OfType<Button>().Single(b => b.Text == "Abort").PerformClick();
-                }))
-                {
-                    Assert.Null(DeviceFactory.getDevice(gui, new DeviceConfig { type = DeviceType.BLUEGIGA }));
-                }
+                    using (GUI gui = new GUI())
+                    using (UI.Answer(dialog =>
+                    {
+                        message = dialog.Controls.OfType<Label>().Single().Text;
+                        dialog.Controls.OfType<Button>().Single(b => b.Text == "Abort").PerformClick();
+                    }))
+                    {
+                        Assert.Null(DeviceFactory.getDevice(gui, new DeviceConfig { type = DeviceType.BLUEGIGA }));
+                    }
+                });
             }
             finally
             {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -57,10 +58,15 @@ namespace PeldaVia.Tests
 
         public bool Printed(string text)
         {
+            return Count(text) > 0;
+        }
+
+        public int Count(string text)
+        {
             string line;
             while (lines.TryTake(out line))
                 seen.Add(line);
-            return seen.Any(l => l.Contains(text));
+            return seen.Count(l => l.Contains(text));
         }
 
         public void Dispose()
@@ -113,27 +119,76 @@ namespace PeldaVia.Tests
         }
     }
 
+    /// <summary>
+    /// Runs posted work (the program's await continuations) on the thread that made it, as WinForms
+    /// does on the program's one UI thread; Mono's own context posts to the first UI thread only.
+    /// </summary>
+    sealed class ThreadContext : SynchronizationContext
+    {
+        readonly Control control = new Control();
+
+        public ThreadContext()
+        {
+            control.CreateControl();
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            control.BeginInvoke(d, state);
+        }
+    }
+
     static class UI
     {
+        /// <summary>
+        /// Runs a test on a thread of its own, so that the program's forms, the calls posted to
+        /// them and the quit messages that a cancelled dialog leaves (Application.Exit) end with it.
+        /// </summary>
+        public static void OwnThread(Action test)
+        {
+            Exception failure = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
+                    SynchronizationContext.SetSynchronizationContext(new ThreadContext());
+                    test();
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (failure != null)
+                ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
         /// <summary>
         /// Starts the simulator with options, lets connect make a device from it (with a main
         /// window for DeviceFactory), runs test and stops the device.
         /// </summary>
         public static void WithDevice(string options, Func<GUI, Simulator, BTSmartDev> connect, Action<Simulator, BTSmartDev> test)
         {
-            using (Simulator sim = new Simulator(options))
-            using (GUI gui = new GUI())
+            OwnThread(() =>
             {
-                BTSmartDev dev = connect(gui, sim);
-                try
+                using (Simulator sim = new Simulator(options))
+                using (GUI gui = new GUI())
                 {
-                    test(sim, dev);
+                    BTSmartDev dev = connect(gui, sim);
+                    try
+                    {
+                        test(sim, dev);
+                    }
+                    finally
+                    {
+                        dev.stop();
+                    }
                 }
-                finally
-                {
-                    dev.stop();
-                }
-            }
+            });
         }
 
         /// <summary>

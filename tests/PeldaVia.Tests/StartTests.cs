@@ -12,25 +12,28 @@ namespace PeldaVia.Tests
         {
             string pong = null;
             string[] rows = null;
-            using (UI.Answer(dialog =>
+            UI.OwnThread(() =>
             {
-                rows = dialog.Controls.OfType<RadioButton>().Select(r => r.Text).ToArray();
-                Task<string> ping = Task.Run(() =>
+                using (UI.Answer(dialog =>
                 {
-                    using (Client client = new Client())
+                    rows = dialog.Controls.OfType<RadioButton>().Select(r => r.Text).ToArray();
+                    Task<string> ping = Task.Run(() =>
                     {
-                        client.Send("PING");
-                        return client.Next("PONG");
-                    }
-                });
-                UI.Until(() => ping.IsCompleted);
-                pong = ping.Result;
-                dialog.Close();
-            }))
-            using (Controller ctrl = new Controller())
-            {
-                Assert.Null(ctrl.getDevice());
-            }
+                        using (Client client = new Client())
+                        {
+                            client.Send("PING");
+                            return client.Next("PONG");
+                        }
+                    });
+                    UI.Until(() => ping.IsCompleted);
+                    pong = ping.Result;
+                    dialog.Close();
+                }))
+                using (Controller ctrl = new Controller())
+                {
+                    Assert.Null(ctrl.getDevice());
+                }
+            });
             Assert.Equal(new[] { "USB", "Bluegiga USB-Dongle", "BluetoothLE" }, rows);
             Assert.Equal("PONG[null]", pong);
         }
