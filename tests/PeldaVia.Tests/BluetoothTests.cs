@@ -31,6 +31,11 @@ namespace PeldaVia.Tests
                 Assert.True(UI.Until(() => dev.getInputValues()[1] == 777));
                 dev.setOutputValue(1, -63);
                 sim.WaitFor("output 2: -63");
+
+                bool lost = false;
+                dev.onConnectionLost += s => lost = true;
+                sim.Send("drop");
+                Assert.True(UI.Until(() => lost));
             });
         }
 

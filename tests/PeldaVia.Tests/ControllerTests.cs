@@ -37,11 +37,14 @@ namespace PeldaVia.Tests
         public void WebSocketClientsFollowTheConnectedController()
         {
             Client early = null;
+            bool shown = false;
             WithController(sim => dialog =>
             {
+                // A client of the service before any device is shown on the WS label.
                 Task<Client> connecting = Task.Run(() => new Client());
                 UI.Until(() => connecting.IsCompleted);
                 early = connecting.Result;
+                shown = UI.Until(() => UI.Window(Application.OpenForms.OfType<GUI>().Last()).Contains("WS:"));
                 ConnectUsb(dialog);
             }, (ctrl, sim) =>
             {
@@ -63,6 +66,7 @@ namespace PeldaVia.Tests
                     Assert.Equal("SENS{\"inputs\":[1500,600,3000,9000,66]}", client.Next("SENS"));
                 }
             });
+            Assert.True(shown);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -29,6 +30,19 @@ namespace PeldaVia.Tests
                 Assert.True(UI.Until(() => dev.getInputValues()[1] == 700));
                 dev.setOutputValue(0, 100);
                 sim.WaitFor("output 1: 100");
+
+                // A dropped link is reported, and stopping the link throws nowhere (which would end
+                // the program).
+                bool lost = false;
+                object unhandled = null;
+                UnhandledExceptionEventHandler watch = (s, e) => unhandled = e.ExceptionObject;
+                AppDomain.CurrentDomain.UnhandledException += watch;
+                dev.onConnectionLost += s => lost = true;
+                sim.Send("drop");
+                Assert.True(UI.Until(() => lost));
+                UI.Until(() => false, 300);
+                AppDomain.CurrentDomain.UnhandledException -= watch;
+                Assert.Null(unhandled);
             });
         }
 

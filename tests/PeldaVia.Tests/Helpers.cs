@@ -242,11 +242,11 @@ namespace PeldaVia.Tests
         }
 
         /// <summary>
-        /// The texts of the labels on the main window's picture.
+        /// The texts of the visible labels on the main window's picture.
         /// </summary>
         public static string Window(GUI gui)
         {
-            return string.Join("\n", gui.Controls[0].Controls.Cast<Control>().Select(c => c.Text));
+            return string.Join("\n", gui.Controls[0].Controls.Cast<Control>().Where(c => c.Visible).Select(c => c.Text));
         }
     }
 }
