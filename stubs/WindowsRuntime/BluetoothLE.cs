@@ -100,7 +100,7 @@ namespace Windows.Devices.Bluetooth
         public BluetoothConnectionStatus ConnectionStatus { get { return link.Connected ? BluetoothConnectionStatus.Connected : BluetoothConnectionStatus.Disconnected; } }
         public event Windows.Foundation.TypedEventHandler<BluetoothLEDevice, object> ConnectionStatusChanged;
 
-        public static string GetDeviceSelector() { return "System.Devices.Aep.ProtocolId:=\"{bb7bb05e-5972-42b5-94fc-76eaa7084d49}\""; }
+        public static string GetDeviceSelector() { return "BluetoothLE"; }
 
         /// <summary>
         /// Null when the device cannot be reached.

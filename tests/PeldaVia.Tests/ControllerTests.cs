@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -41,9 +40,7 @@ namespace PeldaVia.Tests
             WithController(sim => dialog =>
             {
                 // A client of the service before any device is shown on the WS label.
-                Task<Client> connecting = Task.Run(() => new Client());
-                UI.Until(() => connecting.IsCompleted);
-                early = connecting.Result;
+                early = new Client();
                 shown = UI.Until(() => UI.Window(Application.OpenForms.OfType<GUI>().Last()).Contains("WS:"));
                 ConnectUsb(dialog);
             }, (ctrl, sim) =>

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -88,7 +89,7 @@ namespace PeldaVia.Tests
         public Client()
         {
             socket.OnMessage += (s, e) => messages.Add(e.Data);
-            socket.Connect();
+            UI.Pump(Task.Run(() => socket.Connect()));
         }
 
         public void Send(string message)
@@ -115,7 +116,7 @@ namespace PeldaVia.Tests
 
         public void Dispose()
         {
-            socket.Close();
+            UI.Pump(Task.Run(() => socket.Close()));
         }
     }
 
@@ -189,6 +190,16 @@ namespace PeldaVia.Tests
                     }
                 }
             });
+        }
+
+        /// <summary>
+        /// Waits for work done elsewhere while this thread goes on serving the program's calls to
+        /// its window (the server's handlers call Invoke).
+        /// </summary>
+        public static void Pump(Task work)
+        {
+            Until(() => work.IsCompleted, 10000);
+            work.Wait();
         }
 
         /// <summary>

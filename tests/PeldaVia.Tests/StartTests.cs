@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -17,16 +16,11 @@ namespace PeldaVia.Tests
                 using (UI.Answer(dialog =>
                 {
                     rows = dialog.Controls.OfType<RadioButton>().Select(r => r.Text).ToArray();
-                    Task<string> ping = Task.Run(() =>
+                    using (Client client = new Client())
                     {
-                        using (Client client = new Client())
-                        {
-                            client.Send("PING");
-                            return client.Next("PONG");
-                        }
-                    });
-                    UI.Until(() => ping.IsCompleted);
-                    pong = ping.Result;
+                        client.Send("PING");
+                        pong = client.Next("PONG");
+                    }
                     dialog.Close();
                 }))
                 using (Controller ctrl = new Controller())
