@@ -209,9 +209,6 @@ namespace PeldaVia
 					def.portIdx = int.Parse (settings ["port"].Value);
 			} catch (Exception) {}
 
-			cfg.Save (ConfigurationSaveMode.Modified);
-			ConfigurationManager.RefreshSection(cfg.AppSettings.SectionInformation.Name);
-
 			return def;
 		}
 
