@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -30,6 +32,37 @@ namespace PeldaVia.Tests
             });
             Assert.Equal(new[] { "USB", "Bluegiga USB-Dongle", "BluetoothLE" }, rows);
             Assert.Equal("PONG[null]", pong);
+        }
+
+        [Fact]
+        public void TheDialogRemembersTheLastModeAtTheNextStart()
+        {
+            List<string> chosen = new List<string>();
+            Action<Form> answer = form =>
+            {
+                if (form.Text == "BlueGiga Connection")
+                {
+                    // No dongle here: Abort brings the connection dialog back.
+                    form.Controls.OfType<Button>().Single().PerformClick();
+                    return;
+                }
+                chosen.Add(form.Controls.OfType<RadioButton>().Single(r => r.Checked).Text);
+                if (chosen.Count == 1)
+                    UI.Connect(form, "Bluegiga USB-Dongle");
+                else
+                    form.Close();
+            };
+            for (int start = 0; start < 2; start++)
+            {
+                UI.OwnThread(() =>
+                {
+                    using (UI.Answer(answer))
+                    using (new Controller())
+                    {
+                    }
+                });
+            }
+            Assert.Equal(new[] { "Bluegiga USB-Dongle", "Bluegiga USB-Dongle" }, chosen.Skip(1));
         }
 
         [Fact]
