@@ -108,8 +108,8 @@ namespace PeldaVia
             
             thread = new Thread( () =>
             {	
-                // Exits only after stop clears thread. Interrupt may end the blocking Take
-                // earlier.
+                // Exits only after stop clears thread. Its interrupt then wakes a waiting Take
+                // or action, so the loop checks again.
                 while (thread != null)
                 {
                     try
@@ -154,8 +154,10 @@ namespace PeldaVia
             serial.Close();
             if (thread != null)
             {
-                thread.Interrupt();
+                // Cleared before the interrupt, so the woken worker sees null and ends.
+                Thread worker = thread;
                 thread = null;
+                worker.Interrupt();
             }
             
 
