@@ -235,6 +235,8 @@ class Dongle:
                 data = bytes([2, 1, 6, len(name) + 1, 9]) + name
                 header = bytes([0xc4, 0])  # rssi -60, connectable advertisement
                 self.send(True, 6, 0, header + self.ADDRESS + bytes([0, 0xff]) + array(data))
+                # The answer to the active scan's request: an empty scan response.
+                self.send(True, 6, 0, bytes([0xc4, 4]) + self.ADDRESS + bytes([0, 0xff]) + array(b''))
 
     def command(self, cls, msg, p):
         if (cls, msg) == (0, 1):  # system hello

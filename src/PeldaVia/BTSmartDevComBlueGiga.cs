@@ -252,7 +252,7 @@ namespace PeldaVia
             //0x0a digital
             //0x0b analog resistence
             int mode = 0x00;
-            if (cfg.mode == InputMode.NONE)
+            if (cfg.mode == InputMode.NONE || cfg.mode == InputMode.ANALOG_VOLTAGE)
             {
                 // Every voltage-based mode, and NONE, uses hardware mode 0x0a. Every
                 // resistance-based mode uses 0x0b.
@@ -309,7 +309,10 @@ namespace PeldaVia
             stop();
             if (onConnectionLost != null)
             {
-                onConnectionLost.BeginInvoke(this, null, null);
+                foreach (DConnectionLost listener in onConnectionLost.GetInvocationList())
+                {
+                    listener.BeginInvoke(this, null, null);
+                }
             }
         }
 
@@ -394,15 +397,16 @@ namespace PeldaVia
         }
 
         /// <summary>
-        /// The handle is read when the queued action runs. By then it has already been reset to 0
-        /// below.
+        /// The handle is taken before it is reset to 0 below, so the queued action disconnects the
+        /// link that was open.
         /// </summary>
         public void disconnect()
         {
             state = State.NONE;
+            byte handle = connectionHandle;
             SER_Add(() =>
             {
-                SER_TX(bglib.BLECommandConnectionDisconnect(connectionHandle));
+                SER_TX(bglib.BLECommandConnectionDisconnect(handle));
             });
             connectionHandle = 0;
         }
@@ -784,13 +788,15 @@ namespace PeldaVia
 
         /// <summary>
         /// Resistance and voltage modes pass the raw value through. Threshold modes return 1 or 0,
-        /// so with threshold 500, a reading of 600 in a GREATER mode gives 1. NONE throws.
+        /// so with threshold 500, a reading of 600 in a GREATER mode gives 1. NONE, which
+        /// setInputConfig sends as voltage, passes the raw value too.
         /// </summary>
         private int modInput(int idx, int value)
         {
             int threshold = inputConfigs[idx].threshold;
             switch (inputConfigs[idx].mode)
             {                
+                case InputMode.NONE:
                 case InputMode.ANALOG_VOLTAGE:
                 case InputMode.ANALOG_RESISTANCE:
                     return value;                    
@@ -878,7 +884,8 @@ namespace PeldaVia
         {
 
             
-            StringBuilder hex = new StringBuilder(ba.Length -offset);
+            // Advertising data may be shorter than the offset, e.g. an empty scan response.
+            StringBuilder hex = new StringBuilder(Math.Max(0, ba.Length - offset));
             for (int i = offset; i < ba.Length; i++)
             {
                 hex.Append( (char)(ba[i]));

@@ -102,6 +102,11 @@ namespace PeldaVia
             // stack duplicate subscriptions.
             inputBox.ShowDialog();
             //halt here until dialog is closed
+            // Closed by its window button rather than Abort: the search is stopped here.
+            if (dev == null && bg != null)
+            {
+                bg.stop();
+            }
             btnAbort.Click -= abortHandler;
             if (bg != null)
             {

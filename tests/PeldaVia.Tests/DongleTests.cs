@@ -63,6 +63,36 @@ namespace PeldaVia.Tests
                 Assert.True(UI.Until(() => dev.getInputValues()[1] == 1));
                 sim.Send("i 2 1000");
                 Assert.True(UI.Until(() => dev.getInputValues()[1] == 0));
+
+                // Plain voltage, and NONE, are the controller's voltage mode and pass the value.
+                dev.setInputConfig(2, new InputConfig(InputMode.ANALOG_VOLTAGE));
+                sim.WaitFor("input 3 mode: 0x0a (voltage)");
+                dev.setInputConfig(3, new InputConfig(InputMode.NONE));
+                sim.WaitFor("input 4 mode: 0x0a (voltage)");
+                sim.Send("i 4 444");
+                Assert.True(UI.Until(() => dev.getInputValues()[3] == 444));
+            });
+        }
+
+        [Fact]
+        public void ClosingTheDongleDialogStopsTheSearch()
+        {
+            UI.OwnThread(() =>
+            {
+                using (Simulator sim = new Simulator("--dongle " + Port + " " + Simulator.Values))
+                using (GUI gui = new GUI())
+                {
+                    // Silent until the dialog is closed by its window button, not by Abort.
+                    sim.Send("drop");
+                    sim.WaitFor("dropped");
+                    using (UI.Answer(dialog => dialog.Close()))
+                    {
+                        Assert.Null(DeviceFactory.getDevice(gui, new DeviceConfig { type = DeviceType.BLUEGIGA }));
+                    }
+                    sim.Send("resume");
+                    // A search still running would find the controller and configure its inputs.
+                    Assert.False(UI.Until(() => sim.Printed("mode:"), 3000));
+                }
             });
         }
 
