@@ -175,6 +175,7 @@ namespace PeldaVia
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public override void stop()
         {
+            this.hadCon = false;
             try
             {
                 if (port != null)
@@ -405,12 +406,17 @@ namespace PeldaVia
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void onDisconnectDetected()
         {
+            // Read before stop(), which clears it so that a deliberate stop is no lost connection.
+            bool wasConnected = this.hadCon;
             stop();
-            if ((this.onConnectionLost != null) && (this.hadCon))
+            if ((this.onConnectionLost != null) && (wasConnected))
             {
-                // BeginInvoke keeps listener work off the serial and poll threads; it requires a
-                // single-subscriber delegate.
-                this.onConnectionLost.BeginInvoke(this, null, null);
+                // BeginInvoke keeps listener work off the serial and poll threads; it takes one
+                // listener at a time.
+                foreach (DConnectionLost listener in this.onConnectionLost.GetInvocationList())
+                {
+                    listener.BeginInvoke(this, null, null);
+                }
             }
             this.hadCon = false;
         }
@@ -468,7 +474,10 @@ namespace PeldaVia
                             DTOInformation info = DTO.fromBytes<DTOInformation>(resp.data);
                             if (this.onFirmwareRead != null)
                             {
-                                this.onFirmwareRead.BeginInvoke(this, info.getFirmware(), null, null); 
+                                foreach (DFirmwareData listener in this.onFirmwareRead.GetInvocationList())
+                                {
+                                    listener.BeginInvoke(this, info.getFirmware(), null, null);
+                                }
                             }
                             
                             break;
@@ -481,7 +490,10 @@ namespace PeldaVia
                             inputs = new int[] { inpts.i1.getValue(), inpts.i2.getValue(), inpts.i3.getValue(), inpts.i4.getValue(), this.toBattery(inpts.i5.getValue()) };
                             if (this.onInputsRead != null)
                             {
-                                this.onInputsRead.BeginInvoke(this, inputs, null, null);
+                                foreach (DInputData listener in this.onInputsRead.GetInvocationList())
+                                {
+                                    listener.BeginInvoke(this, inputs, null, null);
+                                }
                             }
                             // changed() compares the fresh reading against the last notified one,
                             // not the previous reading, so slow drift still notifies once it
@@ -492,7 +504,10 @@ namespace PeldaVia
                                 // the live inputs array, which the next poll replaces rather than
                                 // mutates.
                                 Array.Copy(inputs, inputsLastNotified, inputs.Length);
-                                this.onInputsChanged.BeginInvoke(this, inputs, null, null);
+                                foreach (DInputData listener in this.onInputsChanged.GetInvocationList())
+                                {
+                                    listener.BeginInvoke(this, inputs, null, null);
+                                }
                             }
                  
                             break;
@@ -505,7 +520,10 @@ namespace PeldaVia
                             this.checkError(resp, "error while configuring inputs");
                             if (this.onInputsConfigChanged != null)
                             {
-                                this.onInputsConfigChanged.BeginInvoke(this, inputConfigs, null, null);
+                                foreach (DInputConfig listener in this.onInputsConfigChanged.GetInvocationList())
+                                {
+                                    listener.BeginInvoke(this, inputConfigs, null, null);
+                                }
                             }
                             break;
                         }
@@ -515,7 +533,10 @@ namespace PeldaVia
                             this.checkError(resp, "error while configuring inputs");
                             if (this.onInputsConfigChanged != null)
                             {
-                                this.onInputsConfigChanged.BeginInvoke(this, inputConfigs, null, null);
+                                foreach (DInputConfig listener in this.onInputsConfigChanged.GetInvocationList())
+                                {
+                                    listener.BeginInvoke(this, inputConfigs, null, null);
+                                }
                             }
                             break;
                         }
@@ -525,7 +546,10 @@ namespace PeldaVia
                             this.checkError(resp, "error while settings outputs");
                             if (this.onOutputsChanged != null)
                             {
-                                this.onOutputsChanged.BeginInvoke(this, outputs, null, null);
+                                foreach (DOutputData listener in this.onOutputsChanged.GetInvocationList())
+                                {
+                                    listener.BeginInvoke(this, outputs, null, null);
+                                }
                             }
                             break;
                         }

@@ -31,17 +31,20 @@ namespace PeldaVia.Tests
         [Fact]
         public void UsbReportsChangesPastItsThresholdsAndScalesTheBattery()
         {
-            int changes = 0;
+            int changes = 0, reads = 0;
             UI.WithDevice("--usb " + Port + " --inputs 100 0 3000 9000 --battery 7350", (gui, sim) =>
             {
-                BTSmartDev dev = Connect(gui);
+                // A second listener of the transport beside the device's own.
+                BTSmartDevComSerial com = new BTSmartDevComSerial(Port);
+                BTSmartDev dev = new BTSmartDev(com);
+                com.onInputsRead += (s, values) => reads++;
                 dev.onInputsChanged += (s, values) => changes++;
                 dev.start();
                 return dev;
             }, (sim, dev) =>
             {
                 // 7350 mV is the middle of 6000..8700.
-                Assert.True(UI.Until(() => dev.getInputValues().SequenceEqual(new[] { 100, 0, 3000, 9000, 50 }) && changes == 1));
+                Assert.True(UI.Until(() => dev.getInputValues().SequenceEqual(new[] { 100, 0, 3000, 9000, 50 }) && changes == 1 && reads > 0));
 
                 // A jump of 32 is not a change; 33 from the last reported value is.
                 sim.Send("i 1 132");
