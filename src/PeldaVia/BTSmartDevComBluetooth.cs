@@ -99,10 +99,14 @@ namespace PeldaVia
         {
             new Task(() =>
             {
-
-                // Read before stop(), because stop() clears active.
-                var wasActive = active;
-                stop();
+                bool wasActive;
+                // Read before stop(), because stop() clears active; the lock lets only the first of
+                // two close detections see it set.
+                lock (this)
+                {
+                    wasActive = active;
+                    stop();
+                }
 
                 if (wasActive)
                 {
@@ -179,15 +183,16 @@ namespace PeldaVia
 
             // Once a second this re-subscribes input 1 to notifications, so notifications resume
             // if the device stops sending them. The loop runs until stop() sets bugFixThread to
-            // null, and write failures are swallowed so the loop keeps going.
+            // null, and write failures, like stop()'s interrupt of the sleep, are swallowed so the
+            // loop checks again.
             bugFixThread = new Thread(async () =>
             {
                 while (bugFixThread != null)
                 {
-                    Thread.Sleep(1000);
-
                     try
                     {
+                        Thread.Sleep(1000);
+
                         if (gattServiceInputs != null)
                         {
                             await gattCharaInput1.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
@@ -367,7 +372,7 @@ namespace PeldaVia
             }
         }
 
-        private async void setChannelLED(int channel)
+        private async Task setChannelLED(int channel)
         {
             var communicationChannelService = ble.GetGattService(CommunicationChannelService_UUID);
             var communicationChannel = communicationChannelService.GetCharacteristics(CommunicationChannelValue_UUID).First();
@@ -381,11 +386,10 @@ namespace PeldaVia
 
         private async Task setup()
         {
-            // Not awaited: the LED write and the firmware read run alongside the rest of setup,
-            // and any exception they throw does not reach start()'s catch.
-            setChannelLED(0);
+            // Awaited, so that an exception they throw reaches start()'s catch.
+            await setChannelLED(0);
 
-            readFirmwareVersion();
+            await readFirmwareVersion();
 
             gattServiceInputConfigs = ble.GetGattService(InputConfigService_UUID);
             gattCharaInputConfig1 = gattServiceInputConfigs.GetCharacteristics(InputIConfig1_UUID).First();
@@ -461,7 +465,7 @@ namespace PeldaVia
             return (int)d[0];
         }
 
-        private async void readFirmwareVersion()
+        private async Task readFirmwareVersion()
         {
             var deviceInformationService = ble.GetGattService(DeviceInformationService_UUID);
             var result = await deviceInformationService.GetCharacteristics(FirmwareVersion_UUID).First().ReadValueAsync();
