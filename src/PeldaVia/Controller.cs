@@ -95,8 +95,10 @@ namespace PeldaVia
 
 		void _onInputsChanged(object sender, int[] values)
 		{
-			if (this.onInputsChanged != null) {
-				this.onInputsChanged (this, values);
+			// A local copy, since a closing WebSocket client may remove the last handler meanwhile.
+			BTSmartDevCom.DInputData listeners = this.onInputsChanged;
+			if (listeners != null) {
+				listeners (this, values);
 			}
 			this.gui.inputsChanged ();
 		}
