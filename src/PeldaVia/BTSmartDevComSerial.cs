@@ -418,7 +418,6 @@ namespace PeldaVia
                     listener.BeginInvoke(this, null, null);
                 }
             }
-            this.hadCon = false;
         }
 
         private bool changed(int[] vold, int[] vnew)
