@@ -96,10 +96,10 @@ namespace PeldaVia
         public static readonly BGUUID InputValue3_UUID = new BGUUID("8ae89dc2-ad7d-11e6-80f5-76304dec7eb7");
         public static readonly BGUUID InputValue4_UUID = new BGUUID("8ae89f66-ad7d-11e6-80f5-76304dec7eb7");
 
-        public static readonly BGUUID InputIConfig1_UUID = new BGUUID("8ae88efe-ad7d-11e6-80f5-76304dec7eb7");
-        public static readonly BGUUID InputIConfig2_UUID = new BGUUID("8ae89084-ad7d-11e6-80f5-76304dec7eb7");
-        public static readonly BGUUID InputIConfig3_UUID = new BGUUID("8ae89200-ad7d-11e6-80f5-76304dec7eb7");
-        public static readonly BGUUID InputIConfig4_UUID = new BGUUID("8ae89386-ad7d-11e6-80f5-76304dec7eb7");
+        public static readonly BGUUID InputConfig1_UUID = new BGUUID("8ae88efe-ad7d-11e6-80f5-76304dec7eb7");
+        public static readonly BGUUID InputConfig2_UUID = new BGUUID("8ae89084-ad7d-11e6-80f5-76304dec7eb7");
+        public static readonly BGUUID InputConfig3_UUID = new BGUUID("8ae89200-ad7d-11e6-80f5-76304dec7eb7");
+        public static readonly BGUUID InputConfig4_UUID = new BGUUID("8ae89386-ad7d-11e6-80f5-76304dec7eb7");
 
         public static readonly BGUUID OutputValue1_UUID = new BGUUID("8ae8860c-ad7d-11e6-80f5-76304dec7eb7");
         public static readonly BGUUID OutputValue2_UUID = new BGUUID("8ae88b84-ad7d-11e6-80f5-76304dec7eb7");

@@ -275,19 +275,19 @@ namespace PeldaVia
 
             if (idx == 0)
             {
-                writeInt8(attribute(BGUUID.InputIConfig1_UUID), mode);
+                writeInt8(attribute(BGUUID.InputConfig1_UUID), mode);
             }
             if (idx == 1)
             {
-                writeInt8(attribute(BGUUID.InputIConfig2_UUID), mode);
+                writeInt8(attribute(BGUUID.InputConfig2_UUID), mode);
             }
             if (idx == 2)
             {
-                writeInt8(attribute(BGUUID.InputIConfig3_UUID), mode);
+                writeInt8(attribute(BGUUID.InputConfig3_UUID), mode);
             }
             if (idx == 3)
             {
-                writeInt8(attribute(BGUUID.InputIConfig4_UUID), mode);
+                writeInt8(attribute(BGUUID.InputConfig4_UUID), mode);
             }
             
 

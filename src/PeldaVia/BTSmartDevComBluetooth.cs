@@ -44,7 +44,7 @@ namespace PeldaVia
         private int[] inputs = new int[5];
         private InputConfig[] inputConfigs = new InputConfig[5];
 
-        private Thread bugFixThread;
+        private Thread resubscribeThread;
 
 
         public override event DInputData onInputsRead;
@@ -86,7 +86,6 @@ namespace PeldaVia
             Console.WriteLine(this.ble.ConnectionStatus);
             Console.WriteLine(this.ble.Appearance);
 
-            var status = this.ble.ConnectionStatus;
             this.ble.ConnectionStatusChanged += onConnectionStatusChanged;
         }
         
@@ -143,10 +142,10 @@ namespace PeldaVia
         static Guid InputValue4_UUID = new Guid("8ae89f66-ad7d-11e6-80f5-76304dec7eb7");
 
         static Guid InputConfigService_UUID = new Guid("8ae88d6e-ad7d-11e6-80f5-76304dec7eb7");
-        static Guid InputIConfig1_UUID = new Guid("8ae88efe-ad7d-11e6-80f5-76304dec7eb7");
-        static Guid InputIConfig2_UUID = new Guid("8ae89084-ad7d-11e6-80f5-76304dec7eb7");
-        static Guid InputIConfig3_UUID = new Guid("8ae89200-ad7d-11e6-80f5-76304dec7eb7");
-        static Guid InputIConfig4_UUID = new Guid("8ae89386-ad7d-11e6-80f5-76304dec7eb7");
+        static Guid InputConfig1_UUID = new Guid("8ae88efe-ad7d-11e6-80f5-76304dec7eb7");
+        static Guid InputConfig2_UUID = new Guid("8ae89084-ad7d-11e6-80f5-76304dec7eb7");
+        static Guid InputConfig3_UUID = new Guid("8ae89200-ad7d-11e6-80f5-76304dec7eb7");
+        static Guid InputConfig4_UUID = new Guid("8ae89386-ad7d-11e6-80f5-76304dec7eb7");
 
         static Guid OutputValueService_UUID = new Guid("8ae883b4-ad7d-11e6-80f5-76304dec7eb7");
         static Guid OutputValue1_UUID = new Guid("8ae8860c-ad7d-11e6-80f5-76304dec7eb7");
@@ -169,7 +168,7 @@ namespace PeldaVia
                 // if the device cannot be reached. That exception lands in the catch below and is
                 // reported as a lost connection instead of a start error.
                 var aservice = ble.GetGattService(CommunicationChannelService_UUID);
-                var acha = aservice.GetCharacteristics(CommunicationChannelValue_UUID).First();
+                aservice.GetCharacteristics(CommunicationChannelValue_UUID).First();
                 aservice.Dispose();
                 Console.WriteLine("OK!");
 
@@ -182,12 +181,12 @@ namespace PeldaVia
             }
 
             // Once a second this re-subscribes input 1 to notifications, so notifications resume
-            // if the device stops sending them. The loop runs until stop() sets bugFixThread to
-            // null, and write failures, like stop()'s interrupt of the sleep, are swallowed so the
-            // loop checks again.
-            bugFixThread = new Thread(async () =>
+            // if the device stops sending them. The loop runs until stop() sets resubscribeThread
+            // to null, and write failures, like stop()'s interrupt of the sleep, are swallowed so
+            // the loop checks again.
+            resubscribeThread = new Thread(async () =>
             {
-                while (bugFixThread != null)
+                while (resubscribeThread != null)
                 {
                     try
                     {
@@ -204,24 +203,24 @@ namespace PeldaVia
                     }
                 }
             });
-            bugFixThread.Start();
+            resubscribeThread.Start();
         }
 
         /// <summary>
-        /// Clearing bugFixThread ends the re-subscribe loop after its current sleep. Interrupt
-        /// wakes the loop early if it is sleeping.
+        /// Clearing resubscribeThread ends the re-subscribe loop after its current sleep.
+        /// Interrupt wakes the loop early if it is sleeping.
         /// </summary>
         public override void stop()
         {
             active = false;
             cleanup();
 
-            if (bugFixThread != null)
+            if (resubscribeThread != null)
             {
                 try
                 {
-                    bugFixThread.Interrupt();
-                    bugFixThread = null;
+                    resubscribeThread.Interrupt();
+                    resubscribeThread = null;
                 }
                 catch { }
             }
@@ -356,12 +355,12 @@ namespace PeldaVia
                 case InputMode.ANALOG_RESISTANCE:
                 case InputMode.ANALOG_RESISTANCE_SMALLER:
                 case InputMode.ANALOG_RESISTANCE_GREATER:
-                    writer.WriteByte((byte)0x0B);
+                    writer.WriteByte(0x0B);
                     break;
                 case InputMode.ANALOG_VOLTAGE:
                 case InputMode.ANALOG_VOLTAGE_SMALLER:
                 case InputMode.ANALOG_VOLTAGE_GREATER:
-                    writer.WriteByte((byte)0x0A);
+                    writer.WriteByte(0x0A);
                     break;
             }
             chara.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithResponse).AsTask().Wait();
@@ -392,10 +391,10 @@ namespace PeldaVia
             await readFirmwareVersion();
 
             gattServiceInputConfigs = ble.GetGattService(InputConfigService_UUID);
-            gattCharaInputConfig1 = gattServiceInputConfigs.GetCharacteristics(InputIConfig1_UUID).First();
-            gattCharaInputConfig2 = gattServiceInputConfigs.GetCharacteristics(InputIConfig2_UUID).First();
-            gattCharaInputConfig3 = gattServiceInputConfigs.GetCharacteristics(InputIConfig3_UUID).First();
-            gattCharaInputConfig4 = gattServiceInputConfigs.GetCharacteristics(InputIConfig4_UUID).First();
+            gattCharaInputConfig1 = gattServiceInputConfigs.GetCharacteristics(InputConfig1_UUID).First();
+            gattCharaInputConfig2 = gattServiceInputConfigs.GetCharacteristics(InputConfig2_UUID).First();
+            gattCharaInputConfig3 = gattServiceInputConfigs.GetCharacteristics(InputConfig3_UUID).First();
+            gattCharaInputConfig4 = gattServiceInputConfigs.GetCharacteristics(InputConfig4_UUID).First();
 
             gattServiceInputs = ble.GetGattService(InputValueService_UUID);
             gattCharaInput1 = gattServiceInputs.GetCharacteristics(InputValue1_UUID).First();
@@ -454,7 +453,7 @@ namespace PeldaVia
             byte[] d = result.Value.ToArray();
 
             // Little-endian 16-bit read, low byte first. A reply shorter than two bytes throws.
-            return ((((int)d[1]) << 8) + d[0]);
+            return ((d[1] << 8) + d[0]);
         }
 
         private async Task<int> readInt8(GattCharacteristic chara)
@@ -462,7 +461,7 @@ namespace PeldaVia
             var result = await chara.ReadValueAsync();
             byte[] d = result.Value.ToArray();
 
-            return (int)d[0];
+            return d[0];
         }
 
         private async Task readFirmwareVersion()
@@ -495,7 +494,7 @@ namespace PeldaVia
             {
                 // Little-endian 16-bit value, e.g. bytes 0x34,0x12 give 0x1234 = 4660. The value
                 // is then mapped by the input's mode.
-                int nval = modInput(0, d[0] | (((int)d[1]) << 8));
+                int nval = modInput(0, d[0] | (d[1] << 8));
                 if (nval != inputs[0])
                 {
                     changed = true;
@@ -504,7 +503,7 @@ namespace PeldaVia
             }
             if (sender == gattCharaInput2)
             {
-                int nval = modInput(1, d[0] | (((int)d[1]) << 8));
+                int nval = modInput(1, d[0] | (d[1] << 8));
                 if (nval != inputs[1])
                 {
                     changed = true;
@@ -513,7 +512,7 @@ namespace PeldaVia
             }
             if (sender == gattCharaInput3)
             {
-                int nval = modInput(2, d[0] | (((int)d[1]) << 8));
+                int nval = modInput(2, d[0] | (d[1] << 8));
                 if (nval != inputs[2])
                 {
                     changed = true;
@@ -522,7 +521,7 @@ namespace PeldaVia
             }
             if (sender == gattCharaInput4)
             {
-                int nval = modInput(3, (d[0] | (((int)d[1]) << 8)));
+                int nval = modInput(3, (d[0] | (d[1] << 8)));
                 if (nval != inputs[3])
                 {
                     changed = true;
@@ -562,7 +561,7 @@ namespace PeldaVia
         /// </summary>
         private int modInput(int idx, int value)
         {
-            int threshhold = inputConfigs[idx].threshold;
+            int threshold = inputConfigs[idx].threshold;
             switch(inputConfigs[idx].mode)
             {
                 case InputMode.ANALOG_VOLTAGE:
@@ -570,10 +569,10 @@ namespace PeldaVia
                     return value;
                 case InputMode.ANALOG_VOLTAGE_SMALLER:
                 case InputMode.ANALOG_RESISTANCE_SMALLER:
-                    return (value < threshhold) ? 1 : 0;
+                    return (value < threshold) ? 1 : 0;
                 case InputMode.ANALOG_VOLTAGE_GREATER:
                 case InputMode.ANALOG_RESISTANCE_GREATER:
-                    return (value > threshhold) ? 1 : 0;
+                    return (value > threshold) ? 1 : 0;
                 default:
                     throw new Exception("error");
             }
