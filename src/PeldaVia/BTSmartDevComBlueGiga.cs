@@ -183,11 +183,11 @@ namespace PeldaVia
 
 
             // Battery and input values then arrive as attribute value events without polling.
-            enableInidication(attribute(BGUUID.BatteryLevel_UUID));
-            enableInidication(attribute(BGUUID.InputValue4_UUID));
-            enableInidication(attribute(BGUUID.InputValue3_UUID));
-            enableInidication(attribute(BGUUID.InputValue2_UUID));
-            enableInidication(attribute(BGUUID.InputValue1_UUID));
+            enableNotification(attribute(BGUUID.BatteryLevel_UUID));
+            enableNotification(attribute(BGUUID.InputValue4_UUID));
+            enableNotification(attribute(BGUUID.InputValue3_UUID));
+            enableNotification(attribute(BGUUID.InputValue2_UUID));
+            enableNotification(attribute(BGUUID.InputValue1_UUID));
             
         }
 
@@ -249,8 +249,8 @@ namespace PeldaVia
             inputConfigs[idx] = cfg;
 
             
-            //0x0a digital
-            //0x0b analog resistence
+            //0x0a analog voltage
+            //0x0b analog resistance
             int mode = 0x00;
             if (cfg.mode == InputMode.NONE || cfg.mode == InputMode.ANALOG_VOLTAGE)
             {
@@ -511,7 +511,7 @@ namespace PeldaVia
         }
 
 
-        private void enableInidication( BGAttr attr)
+        private void enableNotification( BGAttr attr)
         {            
            SER_Add( () =>
             {
@@ -813,8 +813,7 @@ namespace PeldaVia
 
         private void SER_DataReceivedHandler(Object sender,SerialDataReceivedEventArgs e)
         {
-            SerialPort st = (SerialPort)sender;            
-            SER_Read(st);
+            SER_Read((SerialPort)sender);
         }
 
         private bool isRunningMono()
@@ -885,12 +884,12 @@ namespace PeldaVia
 
             
             // Advertising data may be shorter than the offset, e.g. an empty scan response.
-            StringBuilder hex = new StringBuilder(Math.Max(0, ba.Length - offset));
+            StringBuilder text = new StringBuilder(Math.Max(0, ba.Length - offset));
             for (int i = offset; i < ba.Length; i++)
             {
-                hex.Append( (char)(ba[i]));
+                text.Append( (char)(ba[i]));
             }
-            return hex.ToString();
+            return text.ToString();
         }
 
         /// <summary>
