@@ -35,10 +35,10 @@ namespace PeldaVia
         public BTSmartDevComSerial(string portName)
         {
             port = new SerialPort(portName);
-            port.BaudRate = (int)115200;
+            port.BaudRate = 115200;
             port.RtsEnable = false;
             port.DtrEnable = false;
-            port.DataBits = (int) 8;
+            port.DataBits = 8;
             port.ReadTimeout = 2000;
             port.WriteTimeout = 2000;
         }
