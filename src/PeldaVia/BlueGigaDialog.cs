@@ -15,10 +15,10 @@ namespace PeldaVia
 
         private BTSmartDev dev = null;
 
-        private static int lw =24;
+        private static int rowH =24;
         private static Size size = new Size(300, 100);
-        private static int b = 10;
-        private static Size lineSize = new Size(size.Width -2*b, 25);
+        private static int border = 10;
+        private static Size lineSize = new Size(size.Width -2*border, 25);
 
         private Form inputBox = new Form();
         private Label lblMessage = new Label();
@@ -32,12 +32,12 @@ namespace PeldaVia
 
             lblMessage.Text = ".....";
             lblMessage.Size = lineSize;
-            lblMessage.Location = new System.Drawing.Point(b, b);
+            lblMessage.Location = new System.Drawing.Point(border, border);
             inputBox.Controls.Add(lblMessage);
 
             btnAbort.Text = "Abort";
-            btnAbort.Size = new Size(60, lw);
-            btnAbort.Location = new System.Drawing.Point(size.Width - 60 - b, size.Height - b - lw);
+            btnAbort.Size = new Size(60, rowH);
+            btnAbort.Location = new System.Drawing.Point(size.Width - 60 - border, size.Height - border - rowH);
             inputBox.Controls.Add(btnAbort);
         }
 
