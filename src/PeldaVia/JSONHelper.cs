@@ -37,8 +37,7 @@ namespace PeldaVia
 
 		public void set(BTSmartDev dev)
 		{
-			int[] val = dev.getInputValues ();
-			inputs = val;
+			inputs = dev.getInputValues ();
 		}
 	}
 
