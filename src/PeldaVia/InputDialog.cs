@@ -68,12 +68,12 @@ namespace PeldaVia
 			EventHandler celRefreshBLE = async (object s, EventArgs e) =>
 			{
 				List<BluetoothLEDevice> devices = await BLEFactory.getDevicesAsync ();
-				List<BLEComboWrapper> devs2 = new List<BLEComboWrapper>();
+				List<BLEComboWrapper> wrappers = new List<BLEComboWrapper>();
 				foreach (BluetoothLEDevice d in devices)
 				{
-					devs2.Add(new BLEComboWrapper(d));
+					wrappers.Add(new BLEComboWrapper(d));
 				}
-				cmbBLE.DataSource = devs2;
+				cmbBLE.DataSource = wrappers;
 			};
 
 
@@ -89,7 +89,7 @@ namespace PeldaVia
 			cmbPorts = new ComboBox ();
 			// The combo boxes share a row with their radio buttons, 80 pixels right, so the radio
 			// size keeps the full inner width.
-			cmbPorts.Location = new Point (borderV + 80, borderV + rowH * 1);
+			cmbPorts.Location = new Point (borderH + 80, borderV + rowH * 1);
 			form.Controls.Add (cmbPorts);
 
 			// RadioButton (USB)
@@ -119,15 +119,15 @@ namespace PeldaVia
 			// null otherwise.
 			if (hasBLE) {
 				// refresh button (for BLE)
-				Button cmdReload2 = new Button ();
-				cmdReload2.Text = "refresh";
-				cmdReload2.Location = new Point (borderH + sizeInner.Width - 80, borderV + rowH * 3);
-				form.Controls.Add (cmdReload2);
-				cmdReload2.Click += celRefreshBLE;
+				Button cmdReloadBLE = new Button ();
+				cmdReloadBLE.Text = "refresh";
+				cmdReloadBLE.Location = new Point (borderH + sizeInner.Width - 80, borderV + rowH * 3);
+				form.Controls.Add (cmdReloadBLE);
+				cmdReloadBLE.Click += celRefreshBLE;
 
 				// ComboBox (BLE)
 				cmbBLE = new ComboBox ();
-				cmbBLE.Location = new Point (borderV + 80, borderV + rowH * 3);
+				cmbBLE.Location = new Point (borderH + 80, borderV + rowH * 3);
 				form.Controls.Add (cmbBLE);
 
 				// RadioButton (BLE)
